@@ -13,7 +13,6 @@ using System.ServiceModel.Description;
 using System.Text;
 using System.Threading;
 using Calbevex.BELVIZA.Core;
-using Calbevex.BELVIZA.i10n;
 using System.ServiceModel.Web;
 using System.Xml;
 

@@ -1,6 +1,5 @@
 using Calbevex.BELVIZA.API;
 using Calbevex.BELVIZA.Core;
-using Calbevex.BELVIZA.i10n.LocalLanguages;
 using Calbevex.BELVIZA.Utilities;
 using Calbevex.BELVIZA.Utilities.JWT;
 using Calbevex.BELVIZA.Utilities.WindowsService;
@@ -213,7 +212,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
             }
             catch (System.Security.Cryptography.CryptographicException ex)
             {
-                Log.WriteInformation(LocalLang.CertificateError + ex.Message);
+                Log.WriteInformation(Strings.CertificateError + ex.Message);
             }
         }
 
@@ -288,7 +287,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
             catch (Exception ex)
             {
                 Log.WriteError("LoadCerts");
-                Log.WriteError(LocalLang.CertificateError + ex.Message);
+                Log.WriteError(Strings.CertificateError + ex.Message);
             }
         }
 
@@ -487,12 +486,6 @@ namespace Calbevex.BELVIZA.CaptureManagerService
                 License.LicenseRequired = false;
             }    
 
-            _expirationTokenSource = new CancellationTokenSource();
-            var ct = _expirationTokenSource.Token;
-            // The expiry watcher starts before the host opens, and it still runs if opening fails,
-            // because that exception is only logged.
-            _expirationTask = Task.Factory.StartNew(() => ExpirationCheck(ct), ct);
-
             try
             {
                 if(_protocol.Equals("https", StringComparison.InvariantCultureIgnoreCase))
@@ -516,6 +509,13 @@ namespace Calbevex.BELVIZA.CaptureManagerService
                 Utilities.Log.WriteError("Initialize Error");
                 Utilities.Log.WriteError(ex);
             }
+
+            // The expiry watcher starts once opening the host has been tried, so an expired
+            // license always ends with the host closed. It still runs if opening fails, because
+            // that exception is only logged.
+            _expirationTokenSource = new CancellationTokenSource();
+            var ct = _expirationTokenSource.Token;
+            _expirationTask = Task.Factory.StartNew(() => ExpirationCheck(ct), ct);
         }
 
         private void InitializeLicenseServer()
