@@ -1,7 +1,9 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Xml.Linq;
 
 /// <summary>
 /// Switches settings by rewriting a config file: this test assembly's own, whose appSettings are
@@ -14,20 +16,21 @@ static class TestConfig
 
     public static void Set(string key, string value, string file = null)
     {
-        var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = file ?? OwnFile }, ConfigurationUserLevel.None);
-        config.AppSettings.Settings[key].Value = value;
-        config.Save();
-        Refresh();
+        var config = XDocument.Load(file ?? OwnFile);
+        config.Descendants("add").Single(setting => (string)setting.Attribute("key") == key).SetAttributeValue("value", value);
+        Write(file ?? OwnFile, config.ToString());
     }
 
     public static void Reset()
     {
-        File.WriteAllText(OwnFile, Original);
-        Refresh();
+        Write(OwnFile, Original);
     }
 
-    static void Refresh()
+    static void Write(string file, string text)
     {
+        // The file is replaced whole, so that the service's threads never read half of it.
+        File.WriteAllText(file + ".new", text);
+        File.Replace(file + ".new", file, null);
         ConfigurationManager.RefreshSection("appSettings");
         // Under Mono RefreshSection does nothing: its config system keeps the configuration that
         // it read first, so that is dropped as well.

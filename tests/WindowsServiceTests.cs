@@ -1,5 +1,6 @@
 using System;
-using System.Net;
+using System.ServiceModel;
+using Calbevex.BELVIZA.API;
 using System.Threading;
 using Calbevex.BELVIZA.CaptureManagerService;
 using Calbevex.BELVIZA.Licensing;
@@ -10,42 +11,43 @@ using Xunit;
 /// <summary>
 /// The service as WindowsServiceStarter drives it: Start, then Dispose.
 /// </summary>
-public class WindowsServiceTests
+public class WindowsServiceTests : IDisposable
 {
-    const string Wsdl = "http://localhost:18733/CaptureManager/?wsdl";
-
-    public WindowsServiceTests()
+    public void Dispose()
     {
         TestConfig.Reset();
     }
 
-    static bool Answers(string url)
+    static bool Answers(ICaptureManager client)
     {
         try
         {
-            new WebClient().DownloadString(url);
+            client.GetProductKey();
             return true;
         }
-        catch (WebException)
+        catch (Exception)
         {
+            // Not only CommunicationException: Mono's client also fails with others on a call
+            // that the closing host drops.
             return false;
         }
     }
 
     [Fact]
-    public void MutualAuthenticationHostServesTheContractUntilDisposed()
+    public void MutualAuthenticationHostServesUntilDisposed()
     {
+        var client = RunningService.Client();
         var service = new CaptureManagerWindowsService();
         service.Start();
         try
         {
-            Assert.Contains("GetWorkflowResults", new WebClient().DownloadString(Wsdl));
+            Assert.Equal("configured-product-key", client.GetProductKey());
         }
         finally
         {
             service.Dispose();
         }
-        Assert.False(Answers(Wsdl));
+        Assert.False(Answers(client));
     }
 
     [Fact]
@@ -59,11 +61,11 @@ public class WindowsServiceTests
         try
         {
             var deadline = DateTime.Now.AddSeconds(20);
-            while (Answers(Wsdl) && DateTime.Now < deadline)
+            while (Answers(RunningService.Client(false)) && DateTime.Now < deadline)
             {
                 Thread.Sleep(200);
             }
-            Assert.False(Answers(Wsdl));
+            Assert.False(Answers(RunningService.Client(false)));
         }
         finally
         {
