@@ -34,9 +34,8 @@ namespace Calbevex.BELVIZA.CaptureManagerService
                             {
                                 Console.WriteLine("Password value cannot be empty.");
                             }
-                            // Returns so that setting the password never starts the service, even
-                            // when the write fails, since the catch below falls through to
-                            // startup.
+                            // Returns so that setting the password never starts the service; when
+                            // the write fails, the catch below returns as well.
                             return;
                     }
                 }
@@ -45,6 +44,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
             {
                 Console.Write("Password update error.\n{0}\n{1}", ex.Message, ex.StackTrace);
                 Utilities.Log.WriteError(ex);
+                return;
             }
              
             try
