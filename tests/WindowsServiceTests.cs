@@ -1,5 +1,4 @@
 using System;
-using System.ServiceModel;
 using Calbevex.BELVIZA.API;
 using System.Threading;
 using Calbevex.BELVIZA.CaptureManagerService;
