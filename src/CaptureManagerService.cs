@@ -422,6 +422,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
 
                         binding.MaxReceivedMessageSize = DefaultMaxMessageSize;
                         binding.MaxBufferPoolSize = DefaultMaxMessageSize;
+                        binding.MaxBufferSize = DefaultMaxMessageSize;
 
                         XmlDictionaryReaderQuotas readerQuotas = new XmlDictionaryReaderQuotas();
                         readerQuotas.MaxArrayLength = DefaultMaxMessageSize;
@@ -452,6 +453,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
 
                         binding.MaxReceivedMessageSize = DefaultMaxMessageSize;
                         binding.MaxBufferPoolSize = DefaultMaxMessageSize;
+                        binding.MaxBufferSize = DefaultMaxMessageSize;
 
                         XmlDictionaryReaderQuotas readerQuotas = new XmlDictionaryReaderQuotas();
                         readerQuotas.MaxArrayLength = DefaultMaxMessageSize;
@@ -472,6 +474,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
                         NetNamedPipeBinding binding = new NetNamedPipeBinding { };
                         binding.MaxReceivedMessageSize = DefaultMaxMessageSize;
                         binding.MaxBufferPoolSize = DefaultMaxMessageSize;
+                        binding.MaxBufferSize = DefaultMaxMessageSize;
 
                         XmlDictionaryReaderQuotas readerQuotas = new XmlDictionaryReaderQuotas();
                         readerQuotas.MaxArrayLength = DefaultMaxMessageSize;

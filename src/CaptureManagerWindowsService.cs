@@ -361,10 +361,9 @@ namespace Calbevex.BELVIZA.CaptureManagerService
                                            new Uri(ConfigurationManager.AppSettings["baseAddress"]));
 
             var serviceEndpointBinding = new BasicHttpBinding();
-            // MaxBufferSize is not set here, so it stays at the binding default. The HTTP and
-            // named pipe hosts do set it.
             serviceEndpointBinding.MaxReceivedMessageSize = DefaultMaxMessageSize;
             serviceEndpointBinding.MaxBufferPoolSize = DefaultMaxMessageSize;
+            serviceEndpointBinding.MaxBufferSize = DefaultMaxMessageSize;
             var quotas = new XmlDictionaryReaderQuotas();
             quotas.MaxArrayLength = DefaultMaxMessageSize;
             quotas.MaxStringContentLength = DefaultMaxMessageSize;
@@ -442,6 +441,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
             var serviceEndpointBinding = new NetNamedPipeBinding();
             serviceEndpointBinding.MaxReceivedMessageSize = DefaultMaxMessageSize;
             serviceEndpointBinding.MaxBufferPoolSize = DefaultMaxMessageSize;
+            serviceEndpointBinding.MaxBufferSize = DefaultMaxMessageSize;
             var quotas = new XmlDictionaryReaderQuotas();
             quotas.MaxArrayLength = DefaultMaxMessageSize;
             quotas.MaxStringContentLength = DefaultMaxMessageSize;

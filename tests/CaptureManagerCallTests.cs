@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.ServiceModel;
 using System.Text;
@@ -101,6 +102,26 @@ public class CaptureManagerCallTests : IClassFixture<RunningService>, IDisposabl
     {
         var refused = Assert.ThrowsAny<FaultException>(() => RunningService.Client(false).GetProductKey());
         Assert.StartsWith("Unauthorized", refused.Message);
+    }
+
+    [Fact]
+    public void UIChannelsOfEveryProtocolBufferWholeMessages()
+    {
+        // .NET refuses a buffered binding whose MaxBufferSize is not MaxReceivedMessageSize when
+        // the channel is built; Mono does not check, so the rule is checked here.
+        foreach (var address in new[] { "http://localhost:18736/UI/", "https://localhost:18736/UI/", "net.tcp://localhost:18736/UI/", "net.pipe://localhost/UI/" })
+        {
+            TestConfig.Set("clientAddress", address);
+            using (var proxy = new CaptureManagerService.ProxyUI())
+            {
+                // The factory is made first; the channel may then fail here (https has no certificate,
+                // and Mono's net.tcp channel connects at once).
+                try { var client = proxy.Client; } catch (Exception) { }
+                var binding = ((ChannelFactory)typeof(CaptureManagerService.ProxyUI).GetField("ChannelFactory", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(proxy)).Endpoint.Binding;
+                Func<string, long> size = name => Convert.ToInt64(binding.GetType().GetProperty(name).GetValue(binding));
+                Assert.Equal(size("MaxReceivedMessageSize"), size("MaxBufferSize"));
+            }
+        }
     }
 
     [Fact]
