@@ -552,7 +552,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
                 {
                     if (disposing)
                     {
-                        ChannelFactory.Close();
+                        ChannelFactory?.Close();
                         ChannelFactory = null;
                         _client = null;
 
