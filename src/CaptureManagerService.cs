@@ -146,7 +146,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
             catch (Exception ex)
             {
                 LogHelper.LogException(GetType(), ex);
-                exception = ex;
+                throw new FaultException(ex.Message);
             }
 
             return returnValue;
