@@ -99,6 +99,8 @@ namespace Calbevex.BELVIZA.CaptureManagerService
         public void Dispose()
         {
             LogHelper.LogInfo(GetType(), "Service Stoping...");
+            _expirationTokenSource?.Cancel();
+            _licenseServerTokenSource?.Cancel();
             if (_serviceHost != null)
             {
                 _serviceHost.Close();
