@@ -197,45 +197,39 @@ namespace Calbevex.BELVIZA.CaptureManagerService
         {
             BypassCrossDomain();
 
-            bool returnValue = SafeExecute(() =>
+            return SafeExecute(() =>
             {
                 using (ProxyUI proxy = new ProxyUI())
                 {
                     return proxy.Client.ExecuteWorkflow();
                 }
             });
-
-            return returnValue;
         }
 
         public string GetWorkflowResult(string activityName, string propertyName)
         {
             BypassCrossDomain();
 
-            string returnValue = SafeExecute(() =>
+            return SafeExecute(() =>
             {
                 using (ProxyUI proxy = new ProxyUI())
                 {
                     return proxy.Client.GetWorkflowResult(activityName, propertyName);
                 }
             });
-
-            return returnValue;
         }
 
         public Dictionary<string, string> GetWorkflowResults()
         {
             BypassCrossDomain();
 
-            Dictionary<string, string> returnValue = SafeExecute(() =>
+            return SafeExecute(() =>
             {
                 using (ProxyUI proxy = new ProxyUI())
                 {
                     return proxy.Client.GetWorkflowResults();
                 }
             });
-
-            return returnValue;
         }
 
         public string GetProductKey()
@@ -471,7 +465,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
                     }
                     else if (protocol.Equals("net.pipe", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        NetNamedPipeBinding binding = new NetNamedPipeBinding { };
+                        NetNamedPipeBinding binding = new NetNamedPipeBinding();
                         binding.MaxReceivedMessageSize = DefaultMaxMessageSize;
                         binding.MaxBufferPoolSize = DefaultMaxMessageSize;
                         binding.MaxBufferSize = DefaultMaxMessageSize;
@@ -525,8 +519,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
                     var findCertEncrypt = store.Certificates.Find(System.Security.Cryptography.X509Certificates.X509FindType.FindByThumbprint, CaptureManagerWindowsService.GetCertificate(ConfigurationManager.AppSettings["certificate"]).Thumbprint, false);
                     System.Security.Cryptography.X509Certificates.X509Certificate2 cert = findCertEncrypt[0];
                     store.Close();
-                    EndpointIdentity identity = EndpointIdentity.CreateX509CertificateIdentity(cert);
-                    return identity;
+                    return EndpointIdentity.CreateX509CertificateIdentity(cert);
                 }
                 catch (Exception ex)
                 {
