@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
@@ -155,7 +156,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
 
         private void BypassCrossDomain()
         {
-            System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", "*");
+            WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", "*");
         }
 
         #region - UI interaction -
@@ -381,7 +382,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
             private ICaptureManagerUI CreateUIChannel()
             {
                 var protocol = GetProtocolFromAddress();
-                var mode = System.Configuration.ConfigurationManager.AppSettings["LicenseMode"];
+                var mode = ConfigurationManager.AppSettings["LicenseMode"];
                 EndpointAddress endpointAddress = new EndpointAddress(new Uri(ConfigurationManager.AppSettings["clientAddress"]));
                 try
                 {
@@ -432,7 +433,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
 
                         binding.Security.Mode = BasicHttpSecurityMode.Transport;
 
-                        binding.Security.Transport.ClientCredentialType = System.ServiceModel.HttpClientCredentialType.Certificate;
+                        binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Certificate;
 
 
                         ChannelFactory = new ChannelFactory<ICaptureManagerUI>(
@@ -514,10 +515,10 @@ namespace Calbevex.BELVIZA.CaptureManagerService
             {
                 try
                 {
-                    System.Security.Cryptography.X509Certificates.X509Store store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreName.My, System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine);
-                    store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadOnly);
-                    var findCertEncrypt = store.Certificates.Find(System.Security.Cryptography.X509Certificates.X509FindType.FindByThumbprint, CaptureManagerWindowsService.GetCertificate(ConfigurationManager.AppSettings["certificate"]).Thumbprint, false);
-                    System.Security.Cryptography.X509Certificates.X509Certificate2 cert = findCertEncrypt[0];
+                    X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                    store.Open(OpenFlags.ReadOnly);
+                    var findCertEncrypt = store.Certificates.Find(X509FindType.FindByThumbprint, CaptureManagerWindowsService.GetCertificate(ConfigurationManager.AppSettings["certificate"]).Thumbprint, false);
+                    X509Certificate2 cert = findCertEncrypt[0];
                     store.Close();
                     return EndpointIdentity.CreateX509CertificateIdentity(cert);
                 }

@@ -504,12 +504,12 @@ namespace Calbevex.BELVIZA.CaptureManagerService
                     InitializeLicenseServer();
                 }
 
-                Utilities.Log.WriteInformation("Service started.");
+                Log.WriteInformation("Service started.");
             }
             catch (Exception ex)
             {
-                Utilities.Log.WriteError("Initialize Error");
-                Utilities.Log.WriteError(ex);
+                Log.WriteError("Initialize Error");
+                Log.WriteError(ex);
             }
 
             // The expiry watcher starts once opening the host has been tried, so an expired
@@ -584,7 +584,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
 
         private void ShutdownService()
         {
-            Utilities.Log.WriteInformation("Shutting down service");
+            Log.WriteInformation("Shutting down service");
             try
             {
                 X509Certificate2 certificate = GetCertificate(ConfigurationManager.AppSettings["certificate"]);
@@ -613,7 +613,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
             // This throws if the host never opened or was already disposed, because _serviceHost
             // is then null.
             _serviceHost.Close();
-            Utilities.Log.WriteInformation("Service closed.");
+            Log.WriteInformation("Service closed.");
         }
     }
 }

@@ -53,7 +53,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
             }
             catch (Exception ex)
             {
-                System.Diagnostics.EventLog.WriteEntry("CaptureManager", ex.Message + System.Environment.NewLine + ex.StackTrace, System.Diagnostics.EventLogEntryType.Error);
+                System.Diagnostics.EventLog.WriteEntry("CaptureManager", ex.Message + Environment.NewLine + ex.StackTrace, System.Diagnostics.EventLogEntryType.Error);
                 // throw ex resets the stack trace. The full trace has already gone to the event
                 // log above.
                 throw ex;
