@@ -517,8 +517,8 @@ namespace Calbevex.BELVIZA.CaptureManagerService
                 {
                     X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
                     store.Open(OpenFlags.ReadOnly);
-                    var findCertEncrypt = store.Certificates.Find(X509FindType.FindByThumbprint, CaptureManagerWindowsService.GetCertificate(ConfigurationManager.AppSettings["certificate"]).Thumbprint, false);
-                    X509Certificate2 cert = findCertEncrypt[0];
+                    var foundCertificates = store.Certificates.Find(X509FindType.FindByThumbprint, CaptureManagerWindowsService.GetCertificate(ConfigurationManager.AppSettings["certificate"]).Thumbprint, false);
+                    X509Certificate2 cert = foundCertificates[0];
                     store.Close();
                     return EndpointIdentity.CreateX509CertificateIdentity(cert);
                 }

@@ -153,7 +153,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
             return "\"" + escaped + "\"";
         }
 
-        private bool Administrator()
+        private bool IsAdministrator()
         {
             WindowsIdentity user = WindowsIdentity.GetCurrent();
             WindowsPrincipal principal = new WindowsPrincipal(user);
@@ -179,7 +179,7 @@ namespace Calbevex.BELVIZA.CaptureManagerService
 
             try
             {
-                if (Administrator())
+                if (IsAdministrator())
                 {
                     X509Store hklmCertLocalStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
                     hklmCertLocalStore.Open(OpenFlags.ReadWrite);
